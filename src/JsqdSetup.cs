@@ -15,7 +15,7 @@ namespace JsqdSetup
 {
     public class SetupForm : Form
     {
-        private const string BaseUrl = "https://downloads.example/jsqd/";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("JSQD_BASE_URL") ?? "https://downloads.example/jsqd/";
         private const string AppName = "极速启动";
         private const string AppVer = "1.0.0";
 
