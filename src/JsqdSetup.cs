@@ -266,7 +266,7 @@ namespace JsqdSetup
 
         private static void MakeLnk(string lnkPath, string target, string workDir)
         {
-            Type shell = Type.GetTypeFromProgID("WScript.Shell");
+            Type shell = Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell");
             object wsh = Activator.CreateInstance(shell);
             object sc = shell.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, wsh, new object[] { lnkPath });
             Type t = sc.GetType();
