@@ -183,7 +183,7 @@ namespace JsqdSetup
                                    (done / 1048576.0).ToString("0.0") + " / " +
                                    (total / 1048576.0).ToString("0.0") + " MB", p2);
                             };
-                            byte[] data = wc.DownloadData(url);
+                            byte[] data = wc.DownloadDataTaskAsync(url).GetAwaiter().GetResult();
                             outFile.Write(data, 0, data.Length);
                             got += data.Length;
                         }

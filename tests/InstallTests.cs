@@ -21,6 +21,9 @@ namespace JsqdSetup.Tests
         public void Install_MakesFilesShortcutsUninstallerAndRegistryEntry()
         {
             SetupForm form = Installer.NewForm();
+            List<string> statuses = new List<string>();
+            Label status = Installer.Get<Label>(form, "lblStatus");
+            status.TextChanged += (s, e) => statuses.Add(status.Text);
             string go = null;
             List<string> titles;
             using (DownloadServer server = Installer.Serve(true))
@@ -28,6 +31,7 @@ namespace JsqdSetup.Tests
 
             Assert.Equal(new[] { "安装完成" }, titles);
             Assert.Equal("完成", go);
+            Assert.Contains(statuses, t => t.StartsWith("正在下载（分卷") && t.Contains("/3）") && t.EndsWith(" MB"));
             Assert.Equal("program", File.ReadAllText(Exe));
             Assert.Equal(300000, new FileInfo(Path.Combine(Installer.InstallDir, "data", "blob.bin")).Length);
             Assert.Contains("TargetPath=" + Exe, File.ReadAllLines(DeskLnk));
