@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Windows.Forms;
 using JsqdStubs;
@@ -14,13 +13,13 @@ namespace JsqdSetup.Tests
             SetupForm form = Installer.NewForm();
             string status = null;
             bool goEnabled = false, deskEnabled = false;
-            Installer.Run(form, "btnGo", DialogResult.OK, () =>
-            {
-                status = Installer.Get<Label>(form, "lblStatus").Text;
-                goEnabled = Installer.Get<Button>(form, "btnGo").Enabled;
-                deskEnabled = Installer.Get<CheckBox>(form, "chkDesk").Enabled;
-            });
-            if (server != null) server.Dispose();
+            using (server)
+                Installer.Run(form, "btnGo", DialogResult.OK, () =>
+                {
+                    status = Installer.Get<Label>(form, "lblStatus").Text;
+                    goEnabled = Installer.Get<Button>(form, "btnGo").Enabled;
+                    deskEnabled = Installer.Get<CheckBox>(form, "chkDesk").Enabled;
+                });
             Assert.True(goEnabled && deskEnabled, "开始安装 and the desktop box are enabled again");
             return status;
         }

@@ -52,10 +52,11 @@ namespace JsqdSetup.Tests
             File.Delete(DeskLnk);
             SetupForm form = Installer.NewForm();
             Installer.Get<CheckBox>(form, "chkDesk").Checked = false;
+            List<string> titles;
             using (DownloadServer server = Installer.Serve(true))
-                Installer.Run(form, "btnGo", DialogResult.No, null);
+                titles = Installer.Run(form, "btnGo", DialogResult.No, null);
 
-            Assert.True(File.Exists(StartLnk));
+            Assert.Equal(new[] { "安装完成" }, titles);
             Assert.False(File.Exists(DeskLnk));
         }
 
