@@ -205,7 +205,7 @@ namespace JsqdSetup
                 Ui("", 97);
                 if (Directory.Exists(installDir))
                 {
-                    try { Directory.Delete(installDir, true); } catch { }
+                    try { Directory.Delete(installDir, true); } catch { throw new Exception("旧版本删除失败，请先关闭 极速启动 再重新安装。"); }
                 }
                 Directory.CreateDirectory(installDir);
                 ZipFile.ExtractToDirectory(zipPath, installDir);
