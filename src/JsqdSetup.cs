@@ -139,9 +139,9 @@ namespace JsqdSetup
                 if (j < 0) return "";
                 return json.Substring(i + 1, j - i - 1);
             }
-            int k2 = i;
-            while (k2 < json.Length && ",}\r\n ".IndexOf(json[k2]) < 0) k2++;
-            return json.Substring(i, k2 - i).Trim();
+            int end = i;
+            while (end < json.Length && ",}\r\n ".IndexOf(json[end]) < 0) end++;
+            return json.Substring(i, end - i).Trim();
         }
 
         private void Run()
@@ -178,10 +178,10 @@ namespace JsqdSetup
                             wc.DownloadProgressChanged += (s, ev) =>
                             {
                                 long done = baseDone + ev.BytesReceived;
-                                int p2 = total > 0 ? (int)(done * 100 / total) : 0;
+                                int percent = total > 0 ? (int)(done * 100 / total) : 0;
                                 Ui("正在下载（分卷 " + idx + "/" + parts + "）：" +
                                    (done / 1048576.0).ToString("0.0") + " / " +
-                                   (total / 1048576.0).ToString("0.0") + " MB", p2);
+                                   (total / 1048576.0).ToString("0.0") + " MB", percent);
                             };
                             byte[] data = wc.DownloadDataTaskAsync(url).GetAwaiter().GetResult();
                             outFile.Write(data, 0, data.Length);
